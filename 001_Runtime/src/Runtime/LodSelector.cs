@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace GltfLod
+{
+    /// <summary>
+    /// Quality levels, highest first.
+    /// </summary>
+    public enum LodQuality { High, Medium, Low }
+}

@@ -25,7 +25,7 @@ public sealed class SettingsDrawer
     private static readonly (GltfLod.LodQuality Value, string Label)[] QualityOptions =
     {
         (GltfLod.LodQuality.Low, "Thấp"),
-        (GltfLod.LodQuality.Balanced, "Trung bình"),
+        (GltfLod.LodQuality.Medium, "Trung bình"),
         (GltfLod.LodQuality.High, "Cao"),
     };
 

@@ -66,6 +66,9 @@ public sealed class ViewerUI : MonoBehaviour
     private WalkJoystick joystick;
     private UpdateDialog updateDialog;
     private ConfirmDialog confirmDialog;
+    private QuizView quiz;
+    private VideoView video;
+    private AnnotationLayer annotations;
 
     private Label decorHint;
     private DecorActionBar decorActions;
@@ -178,6 +181,20 @@ public sealed class ViewerUI : MonoBehaviour
 
         updateDialog.CheckAsync(destroyCancellationToken).Forget();
 
+        // Quiz, video mẫu và nhãn chú thích của bài học.
+        quiz = new QuizView(root);
+        quiz.CloseRequested += () => quiz.HideAsync(destroyCancellationToken).Forget();
+        Button quizButton = root.Q<Button>("quizButton");
+        LineIcon listChecks = new LineIcon(LineIcon.Shape.ListChecks);
+        listChecks.AddToClassList("toolbar-line-icon");
+        quizButton.Add(listChecks);
+        quizButton.clicked += OpenQuiz;
+        video = new VideoView(root.Q("sampleVideo"), gameObject);
+        video.CloseRequested += () => { video.Pause(); video.Hide(); };
+        root.Q<Button>("videoButton").clicked += OpenVideo;
+        annotations = new AnnotationLayer(root.Q("annotationLayer"),
+            orbitCamera != null ? orbitCamera.ViewCamera : Camera.main, annotation => annotations.SetSelected(annotation));
+
         // Id bài học từ deep link (mobile) hoặc argument --lesson.
         int? requested = LessonLink.ResolveStartProjectId();
         if (!requested.HasValue && (LessonLink.HostControlled || HomeScreen.Showing))
@@ -202,6 +219,7 @@ public sealed class ViewerUI : MonoBehaviour
     private async UniTaskVoid LoadSpaceAsync(CancellationToken ct)
     {
         loadFailed = false;
+        space = null;
         startButton.text = startButtonText;
         startButton.SetEnabled(false);
         startProgressBar.style.width = Length.Percent(0);
@@ -253,6 +271,11 @@ public sealed class ViewerUI : MonoBehaviour
 
         space = data;
         SetTitle(data.Label);
+        if (data.Annotations != null)
+        {
+            annotations.SetAnnotations(data.Annotations.ConvertAll(annotation => new AnnotationLayer.Entry(annotation)));
+        }
+        video.Preload(data.VideoUrl);
 
         var controls = data.Controls;
         walkMode = walkCamera != null
@@ -385,6 +408,9 @@ public sealed class ViewerUI : MonoBehaviour
         UpdateDecorHint();
         UpdateDecorActions();
         decorVideoModal.Update();
+        bool sampleVideoOpen = video.IsOpen;
+        video.Update();
+        annotations.Update();
         drawing.HandleShortcuts(Keyboard.current);
 
         // Esc đóng lần lượt: video, vật đang cầm, chế độ vẽ, cài đặt, vật đang chọn.
@@ -393,6 +419,12 @@ public sealed class ViewerUI : MonoBehaviour
             if (decorVideoModal.IsOpen)
             {
                 decorVideoModal.Close();
+                return;
+            }
+
+            if (sampleVideoOpen)
+            {
+                // Video mẫu đã tự đóng bằng Esc này.
                 return;
             }
 
@@ -649,6 +681,10 @@ public sealed class ViewerUI : MonoBehaviour
             // Decor và chế độ đi bộ cần model đã dựng xong.
             followUpStarted = true;
             LoadDecor();
+            if (modelLoader != null)
+            {
+                annotations.BindModel(null, modelLoader.FindNode);
+            }
             if (walkMode)
             {
                 EnterWalkAsync(destroyCancellationToken).Forget();
@@ -743,6 +779,25 @@ public sealed class ViewerUI : MonoBehaviour
     private void OnDestroy()
     {
         settings?.Restore();
+        video?.Dispose();
+    }
+
+    private void OpenQuiz()
+    {
+        if (!started || quiz.IsOpen || !(space.Quiz?.Count > 0))
+        {
+            return;
+        }
+        quiz.ShowAsync(space.Quiz, destroyCancellationToken).Forget();
+    }
+
+    private void OpenVideo()
+    {
+        if (!started || string.IsNullOrEmpty(space.VideoUrl))
+        {
+            return;
+        }
+        video.Show(space.VideoUrl);
     }
 
     private void EnterDrawMode()

@@ -1,0 +1,51 @@
+using System;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace Viewer.Tests.Viewer
+{
+    public sealed class LessonLinkTests : IDisposable
+    {
+        readonly LocalServer server = Lesson.Serve(id: 77).Add("spaces/78", Lesson.Space().Replace("Con thuyền", "Bài 78"));
+
+        public LessonLinkTests() { PlayerLoopHost.Reset(); PlayerLoopHost.Install(); }
+        public void Dispose() { PlayerLoopHost.Reset(); server.Dispose(); }
+
+        [Theory]
+        [InlineData("viewer3d://lesson/4961", 4961)]
+        [InlineData(" https://viewer.example/app/lesson/12/?from=mail ", 12)]
+        [InlineData("viewer3d://lesson/0", 0)]
+        [InlineData("viewer3d://lesson/-3", 0)]
+        [InlineData("viewer3d://lesson/abc", 0)]
+        [InlineData("viewer3d://lesson", 0)]
+        [InlineData("https://viewer.example/lessons/5", 0)]
+        [InlineData("lesson/5", 0)]
+        [InlineData(null, 0)]
+        public void TryParseReadsAPositiveIdAfterLesson(string url, int id)
+        {
+            Assert.Equal(id > 0, LessonLink.TryParse(url, out int parsed));
+            Assert.Equal(id, parsed);
+        }
+
+        [Fact]
+        public void LaunchLinkOpensItsLessonAndALaterLinkReloadsTheScene()
+        {
+            Application.RaiseDeepLink("viewer3d://lesson/77");
+            int builds = 0; // the launch link is read on the first scene only
+            var scene = new ViewerScene(server, env: false, configure: _ => { if (builds++ == 0) Serialized.Set(typeof(LessonLink), "launchRead", false); });
+            var start = scene.Q<Button>("startButton");
+            Assert.True(PlayerLoopHost.RunUntil(() => start.enabledSelf));
+            Assert.Equal((1, "Con thuyền"), (server.Count("spaces/77"), scene.Q<Label>("titleLabel").text));
+            var first = scene.UI;
+
+            Application.RaiseDeepLink("https://viewer.example/lesson/77"); // the lesson already open: ignored
+            PlayerLoopHost.RunUntil(() => false, 0.3f);
+            Assert.Same(first, scene.UI);
+            Application.RaiseDeepLink("viewer3d://lesson/78");
+            Assert.True(PlayerLoopHost.RunUntil(() => scene.UI != first && scene.Q<Label>("titleLabel").text == "Bài 78"));
+            Assert.True(first == null);
+            Assert.Equal((1, 1), (server.Count("spaces/77"), server.Count("spaces/78")));
+        }
+    }
+}

@@ -147,6 +147,16 @@ public static class AppUpdater
 
         LastInstallFailed = false;
         ProcessStartInfo relaunch = new ProcessStartInfo(Environment.ProcessPath) { UseShellExecute = false };
+        // The relaunched app keeps this run's server settings.
+        foreach (string setting in new[] { "--api-base", "--update-url" })
+        {
+            string value = LessonLink.CommandLineValue(setting);
+            if (value != null)
+            {
+                relaunch.ArgumentList.Add(setting);
+                relaunch.ArgumentList.Add(value);
+            }
+        }
         foreach (string arg in relaunchArgs ?? Array.Empty<string>())
         {
             relaunch.ArgumentList.Add(arg);

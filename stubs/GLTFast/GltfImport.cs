@@ -527,7 +527,7 @@ namespace GLTFast
         // ---- access ----
         public Material GetMaterial(int index = 0) => index >= 0 && index < materials.Length ? materials[index] : null;
         public Texture2D GetTexture(int index) => index >= 0 && index < textures.Length ? textures[index] : null;
-        public bool IsTextureYFlipped(int index = 0) => false;
+        public bool IsTextureYFlipped(int index = 0) => false; // only KTX images load flipped; PNG/JPEG are read here
         public int GetMeshCount(int meshIndex) => meshIndex >= 0 && meshIndex < Meshes.Length ? Meshes[meshIndex].Count : 0;
         public Mesh GetMesh(int meshIndex, int meshNumeration) => meshNumeration < GetMeshCount(meshIndex) ? Meshes[meshIndex][meshNumeration].mesh : null;
         public Root GetSourceRoot() => root;

@@ -57,7 +57,7 @@ namespace Cysharp.Threading.Tasks
     [AsyncMethodBuilder(typeof(AsyncUniTaskVoidMethodBuilder))]
     public readonly struct UniTaskVoid
     {
-        public void Forget() { }
+        public void Forget() { } // the builder already started the method and logs what it throws
     }
 
     public static class UniTaskExtensions

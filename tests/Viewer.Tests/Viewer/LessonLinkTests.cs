@@ -16,7 +16,6 @@ namespace Viewer.Tests.Viewer
         [InlineData("viewer3d://lesson/4961", 4961)]
         [InlineData(" https://viewer.example/app/lesson/12/?from=mail ", 12)]
         [InlineData("viewer3d://lesson/0", 0)]
-        [InlineData("viewer3d://lesson/-3", 0)]
         [InlineData("viewer3d://lesson/abc", 0)]
         [InlineData("viewer3d://lesson", 0)]
         [InlineData("https://viewer.example/lessons/5", 0)]

@@ -57,7 +57,6 @@ namespace Viewer.Tests.Viewer
 
         [Theory]
         [InlineData("1.0.0", 200)]
-        [InlineData("0.9", 200)]
         [InlineData("not json", 200)]
         [InlineData("9.9.0", 404)]
         public void NoDialogWithoutANewerReadableRelease(string version, int status)

@@ -46,10 +46,7 @@ namespace GLTFast
         }
 
         public bool LoadingDone { get; private set; }
-        public bool LoadingError { get; private set; }
         public int MaterialCount => materials.Length;
-        public int TextureCount => textures.Length;
-        public int ImageCount => (Json?["images"] as JArray)?.Count ?? 0;
 
         public Task<bool> Load(string url, ImportSettings importSettings = null, CancellationToken cancellationToken = default) =>
             Load(Uri.TryCreate(url, UriKind.Absolute, out var u) ? u : new Uri(Path.GetFullPath(url)), importSettings, cancellationToken);
@@ -114,7 +111,6 @@ namespace GLTFast
 
         bool Fail(string message)
         {
-            LoadingError = true;
             logger.Error(message);
             return false;
         }
@@ -532,7 +528,6 @@ namespace GLTFast
         public Mesh GetMesh(int meshIndex, int meshNumeration) => meshNumeration < GetMeshCount(meshIndex) ? Meshes[meshIndex][meshNumeration].mesh : null;
         public Root GetSourceRoot() => root;
         public Node GetSourceNode(int index = 0) => root != null && index >= 0 && index < root.Nodes.Count ? root.Nodes[index] : null;
-        public AnimationClip[] GetAnimationClips() => Clips;
 
         internal Material MaterialOrDefault(int index) => index >= 0 && index < materials.Length ? materials[index] : DefaultMaterial;
 

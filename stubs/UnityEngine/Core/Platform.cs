@@ -10,7 +10,6 @@ public static class Time {
     static readonly Stopwatch clock = Stopwatch.StartNew();
     public static float deltaTime { get; private set; } = 0.02f;
     public static float unscaledDeltaTime { get; private set; } = 0.02f;
-    public static float smoothDeltaTime { get; private set; } = 0.02f;
     public static double timeAsDouble { get; private set; }
     public static float unscaledTime => (float)unscaledTimeAsDouble;
     public static double unscaledTimeAsDouble { get; private set; }
@@ -22,13 +21,12 @@ public static class Time {
         dt = MathF.Max(0f, dt);
         unscaledDeltaTime = dt;
         deltaTime = MathF.Min(dt, maximumDeltaTime) * timeScale;
-        smoothDeltaTime += (deltaTime - smoothDeltaTime) * 0.2f;
         timeAsDouble += deltaTime;
         unscaledTimeAsDouble += dt;
         frameCount++;
     }
     internal static void ResetState() {
-        deltaTime = unscaledDeltaTime = smoothDeltaTime = 0.02f;
+        deltaTime = unscaledDeltaTime = 0.02f;
         timeAsDouble = unscaledTimeAsDouble = 0;
         frameCount = 0; timeScale = 1f;
     }
@@ -60,7 +58,6 @@ public static class Screen {
 public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
 
 public static class Application {
-    public delegate void LogCallback(string condition, string stackTrace, LogType type);
     static string s_DataPath = Path.Combine(Path.GetTempPath(), "UnityViewer", "persistent");
     public static bool isPlaying => true;
     public static bool isMobilePlatform { get; private set; }
@@ -70,8 +67,6 @@ public static class Application {
     public static string absoluteURL { get; private set; } = "";
     public static string persistentDataPath { get { Directory.CreateDirectory(s_DataPath); return s_DataPath; } }
     public static event Action<string> deepLinkActivated;
-    public static event LogCallback logMessageReceived, logMessageReceivedThreaded;
-    public static event Action quitting;
     // Stand-in only: what the host reads or sets.
     public static bool QuitRequested { get; private set; }
     public static int ExitCode { get; private set; }
@@ -83,12 +78,9 @@ public static class Application {
         if (QuitRequested) return;
         QuitRequested = true; ExitCode = exitCode;
         Debug.Log("[Application] Quit requested");
-        try { PlayerPrefs.Save(); quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
+        try { PlayerPrefs.Save(); } catch (Exception e) { Debug.LogException(e); }
     }
     public static void OpenURL(string url) { lock (OpenedUrls) OpenedUrls.Add(url); Debug.Log("[Application] OpenURL " + url); }
-    internal static void RaiseLog(string condition, string stackTrace, LogType type) {
-        try { logMessageReceivedThreaded?.Invoke(condition, stackTrace, type); logMessageReceived?.Invoke(condition, stackTrace, type); } catch { }
-    }
     internal static void ResetState() {
         QuitRequested = false; ExitCode = 0; absoluteURL = ""; deepLinkActivated = null;
         isFocused = true; isMobilePlatform = false; targetFrameRate = -1; version = "1.0.0";
@@ -109,7 +101,6 @@ public static class Debug {
         string text = e != null ? $"{e.GetType().Name}: {e.Message}" : message?.ToString() ?? "Null";
         string prefix = type switch { LogType.Warning => "[Warning] ", LogType.Error => "[Error] ", LogType.Exception => "[Exception] ", LogType.Assert => "[Assert] ", _ => "" };
         Console.Out.WriteLine(prefix + (e != null ? e.ToString() : text));
-        Application.RaiseLog(text, e?.StackTrace ?? "", type);
     }
 }
 

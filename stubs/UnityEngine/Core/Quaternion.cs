@@ -36,7 +36,7 @@ public struct Quaternion : IEquatable<Quaternion> {
             Quaternion q = Normalize(this);
             float m12 = 2f * (q.y * q.z - q.w * q.x);
             float ex, ey, ez;
-            if (MathF.Abs(m12) < 0.9999f) {
+            if (MathF.Abs(m12) < 0.999999f) {
                 ex = MathF.Asin(-m12);
                 ey = MathF.Atan2(2f * (q.x * q.z + q.w * q.y), 1f - 2f * (q.x * q.x + q.y * q.y));
                 ez = MathF.Atan2(2f * (q.x * q.y + q.w * q.z), 1f - 2f * (q.x * q.x + q.z * q.z));

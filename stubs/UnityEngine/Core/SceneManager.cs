@@ -25,8 +25,6 @@ public static class SceneManager {
     internal static int s_Handle = 1;
     static bool s_LoadPending;
     static Action s_Builder;
-    public static event Action<Scene, LoadSceneMode> sceneLoaded;
-    public static event Action<Scene> sceneUnloaded;
     public static Scene GetActiveScene() => new Scene { m_Handle = s_Handle };
     public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
     public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) {
@@ -40,12 +38,10 @@ public static class SceneManager {
         s_LoadPending = false;
         var old = GetActiveScene();
         foreach (var go in old.GetRootGameObjects()) Object.DestroyNow(go);
-        try { sceneUnloaded?.Invoke(old); } catch (Exception e) { Debug.LogException(e); }
         s_Handle++;
         Debug.Log("[SceneManager] Scene reloaded");
         if (s_Builder == null) Debug.LogWarning("[SceneManager] No scene builder set; the reloaded scene is empty.");
         else try { s_Builder(); } catch (Exception e) { Debug.LogException(e); }
-        try { sceneLoaded?.Invoke(GetActiveScene(), LoadSceneMode.Single); } catch (Exception e) { Debug.LogException(e); }
     }
-    internal static void ResetState() { s_LoadPending = false; s_Builder = null; s_Handle++; sceneLoaded = null; sceneUnloaded = null; }
+    internal static void ResetState() { s_LoadPending = false; s_Builder = null; s_Handle++; }
 }

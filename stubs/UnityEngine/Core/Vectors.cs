@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Vector2/Vector2Int/Vector3/Vector4 (engine not rebuilt): real vector math with Unity's semantics.
+// Stand-in for Unity's UnityEngine.Vector2/Vector3/Vector4 (engine not rebuilt): real vector math with Unity's semantics.
 using System;
 using System.Globalization;
 
@@ -109,14 +109,4 @@ public struct Vector4 : IEquatable<Vector4> {
     public override int GetHashCode() => HashCode.Combine(x, y, z, w);
     public override string ToString() => ToString(null);
     public string ToString(string format) => $"({Vector3.F(x, format)}, {Vector3.F(y, format)}, {Vector3.F(z, format)}, {Vector3.F(w, format)})";
-}
-
-public struct Vector2Int : IEquatable<Vector2Int> {
-    public int x, y;
-    public static bool operator ==(Vector2Int a, Vector2Int b) => a.x == b.x && a.y == b.y;
-    public static bool operator !=(Vector2Int a, Vector2Int b) => !(a == b);
-    public bool Equals(Vector2Int o) => this == o;
-    public override bool Equals(object o) => o is Vector2Int v && this == v;
-    public override int GetHashCode() => HashCode.Combine(x, y);
-    public override string ToString() => $"({x}, {y})";
 }

@@ -27,5 +27,4 @@ namespace UnityEngine {
     public enum PlayMode { StopSameLayer = 0, StopAll = 4 }
     public enum TextAnchor { UpperLeft, UpperCenter, MiddleCenter = 4 }
     public enum TextAlignment { Left, Center }
-    public enum FontStyle { Normal }
 }

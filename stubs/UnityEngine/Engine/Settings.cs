@@ -27,29 +27,24 @@ public class GUIStyleState {
 public class GUIStyle {
     public string name = "";
     public int fontSize;
-    public FontStyle fontStyle;
     public TextAnchor alignment;
-    public bool wordWrap, richText = true;
-    public float fixedWidth, fixedHeight;
-    public RectOffset padding = new RectOffset(), margin = new RectOffset(), border = new RectOffset(), overflow = new RectOffset();
+    public RectOffset padding = new RectOffset();
     public GUIStyleState normal = new GUIStyleState();
     public GUIStyle() { }
     public GUIStyle(GUIStyle other) {
         if (other == null) return;
-        name = other.name; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
-        wordWrap = other.wordWrap; richText = other.richText; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
-        padding = Copy(other.padding); margin = Copy(other.margin); border = Copy(other.border); overflow = Copy(other.overflow);
+        name = other.name; fontSize = other.fontSize; alignment = other.alignment; padding = Copy(other.padding);
         normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
     }
     static RectOffset Copy(RectOffset o) => new RectOffset(o.left, o.right, o.top, o.bottom);
     float Size => fontSize > 0 ? fontSize : 13f;
-    public float lineHeight => Mathf.Round(Size * 1.2f);
+    float lineHeight => Mathf.Round(Size * 1.2f);
     // Estimate: average glyph width half the font size, lines of 1.2 × font size.
     public Vector2 CalcSize(GUIContent content) {
         var lines = (content?.text ?? "").Split('\n');
         int longest = 0;
         foreach (var l in lines) longest = Math.Max(longest, l.Length);
-        return new Vector2(fixedWidth > 0 ? fixedWidth : longest * Size * 0.5f + padding.horizontal, fixedHeight > 0 ? fixedHeight : lines.Length * lineHeight + padding.vertical);
+        return new Vector2(longest * Size * 0.5f + padding.horizontal, lines.Length * lineHeight + padding.vertical);
     }
 }
 
@@ -80,10 +75,7 @@ public static class RenderSettings {
 }
 
 public static class DynamicGI {
-    static DynamicGI() => PlayerLoopHost.Resetting += () => UpdateEnvironmentCount = 0;
-    // Stand-in only: how many times the environment lighting was asked to update.
-    public static int UpdateEnvironmentCount { get; private set; }
-    public static void UpdateEnvironment() => UpdateEnvironmentCount++;
+    public static void UpdateEnvironment() { } // nothing is lit here
 }
 
 public sealed class ReflectionProbe : Behaviour {
@@ -98,9 +90,7 @@ public sealed class ReflectionProbe : Behaviour {
     public int resolution { get; set; } = 128;
     public bool hdr { get; set; } = true;
     public float intensity { get; set; } = 1f;
-    // Stand-in only: renders asked for (nothing is drawn).
-    public int RenderCount { get; private set; }
-    public int RenderProbe(RenderTexture targetTexture = null) { RenderCount++; return ++lastId; }
+    public int RenderProbe(RenderTexture targetTexture = null) => ++lastId; // nothing is drawn: a new render id only
 }
 
 public struct FrameTiming {

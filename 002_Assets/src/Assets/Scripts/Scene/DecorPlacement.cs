@@ -6,9 +6,9 @@ using UnityEngine;
 /// </summary>
 public readonly struct DecorPlacement
 {
-    public readonly Vector3 Position;
-    public readonly Quaternion Rotation;
-    public readonly Vector3 Scale;
+    private readonly Vector3 Position;
+    private readonly Quaternion Rotation;
+    private readonly Vector3 Scale;
 
     private DecorPlacement(Vector3 position, Quaternion rotation, Vector3 scale)
     {

@@ -9,7 +9,7 @@ using UnityEngine;
 /// </summary>
 public static class ReactNativeLessonBridge
 {
-    public const string Prefix = "@host ";
+    private const string Prefix = "@host ";
 
     private static bool? hosted;
 

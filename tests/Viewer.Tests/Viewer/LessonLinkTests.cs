@@ -46,5 +46,31 @@ namespace Viewer.Tests.Viewer
             Assert.True(first == null);
             Assert.Equal((1, 1), (server.Count("spaces/77"), server.Count("spaces/78")));
         }
+        [Fact]
+        public void HostedViewerWaitsForTheHostReportsLoadsAndHandsBackTheList()
+        {
+            Serialized.Set(typeof(ReactNativeLessonBridge), "hosted", (bool?)true);
+            var console = Console.Out;
+            var sent = new System.IO.StringWriter();
+            Console.SetOut(sent);
+            try
+            {
+                var scene = new ViewerScene(server, env: false, home: true);
+                PlayerLoopHost.RunUntil(() => false, 0.2f);
+                Assert.Equal(("ĐANG CHỜ BÀI HỌC", false, 0), (scene.Q<Label>("startStatus").text, HomeScreen.Showing, server.Count("spaces/77")));
+                Application.RaiseDeepLink("viewer3d://lesson/77");
+                Assert.True(PlayerLoopHost.RunUntil(() => sent.ToString().Contains("@host {\"type\":\"lessonLoaded\",\"lessonId\":77,\"error\":null}")));
+                var ui = scene.UI;
+                Assert.True(PanelHost.Click(scene.Q<Button>("startBackButton")));
+                PlayerLoopHost.RunUntil(() => false, 0.2f);
+                Assert.Contains("@host {\"type\":\"openList\"}", sent.ToString());
+                Assert.Same(ui, scene.UI); // the host shows its own list: no reload
+            }
+            finally
+            {
+                Console.SetOut(console);
+                Serialized.Set(typeof(ReactNativeLessonBridge), "hosted", (bool?)false);
+            }
+        }
     }
 }

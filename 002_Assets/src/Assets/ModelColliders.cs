@@ -5,7 +5,8 @@ using UnityEngine;
 
 /// <summary>
 /// Gắn MeshCollider cho mọi mesh của model chưa có collider, rải qua nhiều khung hình để không giật.
-/// Collider dùng chung mesh với renderer nên khi đổi LOD vẫn thay được mesh của nó.
+/// Collider lấy mesh renderer đang dùng lúc gắn. Khi đổi LOD, GltfLodLoader chỉ đổi mesh của collider đang nằm trên
+/// mesh một mức LOD; khi slot rời mức gốc, collider trên mesh gốc giữ nguyên mesh gốc.
 /// </summary>
 public static class ModelColliders
 {

@@ -55,11 +55,14 @@ namespace Viewer.Tests.Viewer
             Console.SetOut(sent);
             try
             {
-                var scene = new ViewerScene(server, env: false, home: true);
+                var scene = new ViewerScene(server, env: false, home: true, configure: s => Serialized.Set(s.UI, "projectId", 77)); // 77: the scene's own lesson
                 PlayerLoopHost.RunUntil(() => false, 0.2f);
                 Assert.Equal(("ĐANG CHỜ BÀI HỌC", false, 0), (scene.Q<Label>("startStatus").text, HomeScreen.Showing, server.Count("spaces/77")));
+                string[] Relaunch() => Serialized.Get<UpdateDialog>(scene.UI, "updateDialog").RelaunchArgs();
+                Assert.Empty(Relaunch()); // an update installed while waiting opens no lesson
                 Application.RaiseDeepLink("viewer3d://lesson/77");
                 Assert.True(PlayerLoopHost.RunUntil(() => sent.ToString().Contains("@host {\"type\":\"lessonLoaded\",\"lessonId\":77,\"error\":null}")));
+                Assert.Equal(new[] { "--lesson", "77" }, Relaunch());
                 var ui = scene.UI;
                 Assert.True(PanelHost.Click(scene.Q<Button>("startBackButton")));
                 PlayerLoopHost.RunUntil(() => false, 0.2f);

@@ -147,7 +147,11 @@ public static class AppUpdater
 
         LastInstallFailed = false;
         ProcessStartInfo relaunch = new ProcessStartInfo(Environment.ProcessPath) { UseShellExecute = false };
-        // The relaunched app keeps this run's server settings.
+        // The relaunched app keeps this run's server settings, and stays in the host app when it runs there.
+        if (ReactNativeLessonBridge.IsHosted)
+        {
+            relaunch.ArgumentList.Add("--hosted");
+        }
         foreach (string setting in new[] { "--api-base", "--update-url" })
         {
             string value = LessonLink.CommandLineValue(setting);

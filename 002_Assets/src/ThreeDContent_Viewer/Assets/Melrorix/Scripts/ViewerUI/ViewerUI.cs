@@ -200,6 +200,7 @@ public sealed class ViewerUI : MonoBehaviour
         if (!requested.HasValue && (LessonLink.HostControlled || HomeScreen.Showing))
         {
             startStatus.text = "ĐANG CHỜ BÀI HỌC";
+            projectId = 0; // Chưa mở bài nào: link tới bài mặc định của scene cũng phải mở nó.
             return;
         }
         projectId = requested ?? projectId;

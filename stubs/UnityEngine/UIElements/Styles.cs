@@ -194,7 +194,7 @@ namespace UnityEngine.UIElements
         public void Clear() { list.Clear(); VisualElement.StyleVersion++; }
     }
 
-    // USS parsing and selector matching: class, type, descendant and child (>) selectors; display and lengths (px, %); --custom properties.
+    // USS parsing and selector matching: class, type, descendant and child (>) selectors; display, position, flex-direction and lengths (px, %); --custom properties.
     internal static class Uss
     {
         internal sealed class Compound
@@ -265,6 +265,7 @@ namespace UnityEngine.UIElements
             switch (n)
             {
                 case "display": return Enum.TryParse<DisplayStyle>(v, true, out var d) ? new StyleEnum<DisplayStyle>(d) : null;
+                case "position": case "flex-direction": return v; // read by the row placement in VisualElement.layout
                 case "left": case "top": case "right": case "bottom": case "width": case "height":
                     var unit = LengthUnit.Pixel;
                     if (v.EndsWith("%")) { unit = LengthUnit.Percent; v = v[..^1]; }

@@ -141,7 +141,8 @@ namespace UnityEngine.UIElements
 
         internal bool DisplayedSelf => !(Raw("display") is StyleEnum<DisplayStyle> d && d.value == DisplayStyle.None);
 
-        // Rects: no layout engine. Parent's rect unless left/top/right/bottom/width/height (px or %) say otherwise.
+        // Rects: no layout engine. Parent's rect unless left/top/right/bottom/width/height (px or %) say otherwise;
+        // in a row (flex-direction: row) the children that are not position: absolute follow one another.
         private float? Len(string n, float basis) => Raw(n) is StyleLength s && s.keyword == StyleKeyword.Undefined ? s.value.Resolve(basis) : null;
 
         public Rect layout
@@ -156,9 +157,15 @@ namespace UnityEngine.UIElements
                 float? l = Len("left", pw), t = Len("top", ph), r = Len("right", pw), b = Len("bottom", ph);
                 float w = Len("width", pw) ?? Math.Max(0f, pw - (l ?? 0f) - (r ?? 0f));
                 float h = Len("height", ph) ?? Math.Max(0f, ph - (t ?? 0f) - (b ?? 0f));
-                return new Rect(l ?? (r.HasValue ? pw - r.Value - w : 0f), t ?? (b.HasValue ? ph - b.Value - h : 0f), w, h);
+                float x = l ?? (r.HasValue ? pw - r.Value - w : 0f);
+                if (InRow)
+                    foreach (var before in hparent.kids.TakeWhile(k => k != this))
+                        if (before.InRow && before.DisplayedSelf) x += before.layout.width;
+                return new Rect(x, t ?? (b.HasValue ? ph - b.Value - h : 0f), w, h);
             }
         }
+
+        private bool InRow => hparent?.Raw("flex-direction") as string == "row" && Raw("position") as string != "absolute";
 
         internal Vector2 ScrollShift => scrollOwner != null ? -scrollOwner.scrollOffset : Vector2.zero;
 

@@ -54,6 +54,24 @@ namespace Viewer.Tests.Viewer
             Assert.True(s.Orbit.enabled && !s.Loader.Animations.Paused);
         }
 
+        [Fact] // V10 popovers: each colour and width is picked by pressing the mouse on its own cell, which closes the popover
+        public void ColourAndWidthArePickedOnTheirOwnCells()
+        {
+            void Pick(string popover, int index)
+            {
+                Tap(popover == "drawColors" ? "drawColorButton" : "drawWidthButton");
+                var option = s.Q(popover).Children().ElementAt(index);
+                var cell = option.worldBound.center * s.Document.panelSettings.scale;
+                PanelHost.PointerDown(new Vector2(cell.x, Screen.height - cell.y));
+                PanelHost.PointerUp(new Vector2(cell.x, Screen.height - cell.y));
+                Assert.True(option.ClassListContains("draw-option--selected"), $"{popover} {index}");
+                Assert.True(s.Q(popover).ClassListContains("draw-popover--hidden"));
+            }
+            Pick("drawColors", 1);
+            Pick("drawColors", 5);
+            Pick("drawWidths", 1);
+        }
+
         [Fact] // V10 shortcuts: Ctrl+Z undoes, Ctrl+Shift+Z and Ctrl+Y redo, Cmd counts as Ctrl, a bare Z does nothing; pen off wipes the drawing
         public void ShortcutsAndPenOff()
         {

@@ -84,6 +84,7 @@ namespace Viewer.Tests.Viewer
             Assert.Equal("Con thuyền", s.Q<Label>("startTitle").text);
             Assert.Equal(Length.Percent(100), s.Q("startProgressBar").style.width.value);
             Assert.True(s.Q("startOverlay").ClassListContains("start--ready"));
+            Assert.Equal(DisplayStyle.None, s.Q("startStatus").resolvedStyle.display); // Viewer.uss: the status goes once ready
             Assert.NotNull(s.Loader.Model);
             Assert.NotNull(RenderSettings.skybox);
             Assert.Equal(1, server.Count("files/env.hdr"));

@@ -155,15 +155,18 @@ namespace UnityEngine.UIElements
                 if (!DisplayedSelf) return new Rect(0, 0, 0, 0);
                 float pw = pr.width, ph = pr.height;
                 float? l = Len("left", pw), t = Len("top", ph), r = Len("right", pw), b = Len("bottom", ph);
-                float w = Len("width", pw) ?? Math.Max(0f, pw - (l ?? 0f) - (r ?? 0f));
+                float w = Width(pw);
                 float h = Len("height", ph) ?? Math.Max(0f, ph - (t ?? 0f) - (b ?? 0f));
                 float x = l ?? (r.HasValue ? pw - r.Value - w : 0f);
                 if (InRow)
                     foreach (var before in hparent.kids.TakeWhile(k => k != this))
-                        if (before.InRow && before.DisplayedSelf) x += before.layout.width;
+                        if (before.InRow && before.DisplayedSelf) x += before.Width(pw);
                 return new Rect(x, t ?? (b.HasValue ? ph - b.Value - h : 0f), w, h);
             }
         }
+
+        // Width in a parent pw wide; a row child's x adds up the widths of the ones before it (not their rects, which would add up theirs).
+        private float Width(float pw) => Len("width", pw) ?? Math.Max(0f, pw - (Len("left", pw) ?? 0f) - (Len("right", pw) ?? 0f));
 
         private bool InRow => hparent?.Raw("flex-direction") as string == "row" && Raw("position") as string != "absolute";
 

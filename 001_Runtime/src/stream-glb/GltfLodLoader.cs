@@ -286,8 +286,13 @@ namespace GltfLod
             fresh.wrapModeV = rootTexture.wrapModeV;
             fresh.filterMode = rootTexture.filterMode;
             fresh.anisoLevel = rootTexture.anisoLevel;
+            var current = slot.Texture;
             if (SwapTexture(slot, fresh) == 0)
+            {
+                // Texture mới sắp bị hủy cùng import: slot giữ texture đang dùng.
+                slot.Texture = current;
                 throw new Exception("không material nào đang dùng texture này");
+            }
         }
 
         int SwapTexture(Slot slot, Texture2D fresh)
@@ -352,7 +357,7 @@ namespace GltfLod
                         renderer.sharedMesh = fresh;
                         break;
                 }
-                if (slot.Level == Root || old == null) continue;
+                if (old == null) continue;
                 if (user.TryGetComponent<MeshCollider>(out var collider) && collider.sharedMesh == old)
                     collider.sharedMesh = fresh;
             }

@@ -5,8 +5,7 @@ using UnityEngine;
 
 /// <summary>
 /// Gắn MeshCollider cho mọi mesh của model chưa có collider, rải qua nhiều khung hình để không giật.
-/// Collider lấy mesh renderer đang dùng lúc gắn. Khi đổi LOD, GltfLodLoader chỉ đổi mesh của collider đang nằm trên
-/// mesh một mức LOD; khi slot rời mức gốc, collider trên mesh gốc giữ nguyên mesh gốc.
+/// Collider lấy mesh renderer đang dùng lúc gắn; khi đổi LOD, GltfLodLoader đổi mesh của collider theo mesh mới.
 /// </summary>
 public static class ModelColliders
 {

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -36,8 +37,15 @@ namespace Viewer.Tests.Viewer
             return lines;
         }
 
-        [Fact] // V15: a 100 ms hitch inside the benchmark shows in the CSV row and in the summary's 1% low / p99
+        [Fact] // V15: a 100 ms hitch inside the benchmark shows in the CSV row and in the summary's 1% low / p99; a comma locale keeps the CSV's columns
         public void CsvRowsAndBenchmarkSummaryCatchTheSlowFrame()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { CsvRowsAndSummary(); } finally { CultureInfo.CurrentCulture = culture; }
+        }
+
+        void CsvRowsAndSummary()
         {
             var hud = Add();
             PlayerLoopHost.Step();
@@ -48,7 +56,7 @@ namespace Viewer.Tests.Viewer
             int n = int.Parse(summary.Split("frames ")[1]);
             Assert.InRange(n, 2, 99);
             float avg = (100f + (n - 1) * 1000f / 60f) / n;
-            Assert.Equal($"\nRESULT 0s: avg {1000f / avg:0.0}fps ({avg:0.00}ms)  1% low 10.0fps  p99 100.0ms  frames {n}", summary);
+            Assert.Equal($"\nRESULT 0s: avg {1000f / avg:0.0}fps ({avg:0.00}ms)  1% low {10f:0.0}fps  p99 {100f:0.0}ms  frames {n}", summary);
             var csv = StopAndReadCsv();
             Assert.Equal("time,fps,avg_ms,max_ms,cpu_ms,gpu_ms,draw_calls,setpass,tris,mem_mb", csv.First(l => !l.StartsWith("#")));
             Assert.StartsWith("# ", csv[0]);

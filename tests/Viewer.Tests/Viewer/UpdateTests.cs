@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
@@ -22,8 +24,9 @@ namespace Viewer.Tests.Viewer
 
         public void Dispose() { PlayerLoopHost.Reset(); server.Dispose(); AppUpdater.Dismissed = false; Directory.Delete(dir, true); }
 
-        static string Manifest(string version = "9.9.0", bool required = false) =>
-            $"{{\"version\":\"{version}\",\"notes\":\"Sửa lỗi.\",\"required\":{(required ? "true" : "false")},\"url\":\"{{base}}files/setup.sh\",\"manualUrl\":\"https://viewer.example/download\"}}";
+        static string Manifest(string version = "9.9.0", bool required = false, string installer = "", string url = "{base}files/setup.sh") =>
+            $"{{\"version\":\"{version}\",\"notes\":\"Sửa lỗi.\",\"required\":{(required ? "true" : "false")},\"url\":\"{url}\","
+            + $"\"sha256\":\"{Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(installer)))}\",\"manualUrl\":\"https://viewer.example/download\"}}";
 
         bool Shown => !scene.Q("updateDialog").ClassListContains("update-dialog--hidden");
         string Status => scene.Q<Label>("updateStatus").text;
@@ -84,7 +87,7 @@ namespace Viewer.Tests.Viewer
         public void FailedDownloadOrInstallOffersRetryAndManualDownload(string installer, string error)
         {
             if (installer != null) server.Add("files/setup.sh", installer);
-            Open(Manifest());
+            Open(Manifest(installer: installer ?? ""));
             Assert.True(PanelHost.Click(Primary));
             Assert.False(Primary.enabledSelf);
             Assert.True(PlayerLoopHost.RunUntil(() => Primary.enabledSelf));
@@ -98,9 +101,23 @@ namespace Viewer.Tests.Viewer
             if (installer == null) return;
             PlayerLoopHost.Reset(); // next launch remembers the failed install
             Application.SetPersistentDataPath(dir);
-            Open(Manifest());
+            Open(Manifest(installer: installer));
             Assert.StartsWith("Lần cập nhật trước chưa cài được", Status);
             Assert.Equal("THỬ LẠI", Primary.text);
+        }
+
+        [Theory] // an installer from an insecure address, or changed on the way, is never saved or run
+        [InlineData("http://viewer.example/setup.sh", "Địa chỉ bộ cài không an toàn")]
+        [InlineData("{base}files/setup.sh", "Bộ cài tải về không khớp mã kiểm tra.")]
+        public void InstallerFromAnInsecureAddressOrNotMatchingItsHashNeverRuns(string url, string error)
+        {
+            server.Add("files/setup.sh", "#!/bin/sh\nexit 3\n");
+            Open(Manifest(installer: "#!/bin/sh\nexit 0\n", url: url));
+            Assert.True(PanelHost.Click(Primary));
+            Assert.True(PlayerLoopHost.RunUntil(() => Primary.enabledSelf));
+            Assert.StartsWith(error, Status);
+            Assert.False(File.Exists(Path.Combine(dir, "Updates", "setup.sh")));
+            Assert.False(AppUpdater.LastInstallFailed);
         }
     }
 }

@@ -51,6 +51,10 @@ namespace Viewer.Tests.Viewer
             OpenFullscreen(s);
             PanelHost.Click(modal);
             Assert.True(Hidden(modal, "video-modal--hidden"));
+            Assert.True(PanelHost.Click(s.Q("decorFullscreenButton")));
+            Object.Destroy(video.gameObject); // the model holding the video goes while the modal is open
+            Frames(2);
+            Assert.True(Hidden(modal, "video-modal--hidden"));
         }
 
         [Fact] // V9: a decor video that cannot be fetched opens with the error status and does not play

@@ -113,7 +113,7 @@ namespace GltfPointer
                         if (pointer == null)
                             continue;
                     }
-                    else if (IsStandardPath(path) && target["node"] != null && UsesSparse(samplers[(int)channel["sampler"]]))
+                    else if (IsStandardPath(path) && target["node"] != null && UsesSparse(samplers, channel))
                     {
                         // Kênh TRS truyền thống mà glTFast bóc sai thì phục vụ bằng dạng pointer.
                         pointer = "/nodes/" + (int)target["node"] + "/" + path;
@@ -152,10 +152,20 @@ namespace GltfPointer
             }
 
             // Chỉ can thiệp khi sampler thật sự là sparse (có "sparse" hoặc không có bufferView) —
-            // khi đó giá trị tin cậy duy nhất là dữ liệu gốc trong file.
-            bool UsesSparse(JToken sampler)
+            // khi đó giá trị tin cậy duy nhất là dữ liệu gốc trong file. Sampler hay accessor không đọc được
+            // thì ghi vào problems, không bỏ dở các kênh còn lại.
+            bool UsesSparse(JArray samplers, JToken channel)
             {
-                return IsSparse((int)sampler["input"]) || IsSparse((int)sampler["output"]);
+                try
+                {
+                    var sampler = samplers[(int)channel["sampler"]];
+                    return IsSparse((int)sampler["input"]) || IsSparse((int)sampler["output"]);
+                }
+                catch (Exception ex)
+                {
+                    problems.Add("/nodes/" + channel["target"]["node"] + "/" + channel["target"]["path"] + " (" + ex.Message + ")");
+                    return false;
+                }
             }
 
             bool IsSparse(int accessorIndex)

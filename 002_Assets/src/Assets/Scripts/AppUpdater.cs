@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Security.Cryptography;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using Newtonsoft.Json;
@@ -31,6 +32,9 @@ public static class AppUpdater
 
         /// <summary>The installer.</summary>
         [JsonProperty("url")] public string Url { get; set; }
+
+        /// <summary>SHA-256 of the installer, in hex; a download that doesn't match it never runs.</summary>
+        [JsonProperty("sha256")] public string Sha256 { get; set; }
 
         /// <summary>Page to download and install by hand.</summary>
         [JsonProperty("manualUrl")] public string ManualUrl { get; set; }
@@ -92,11 +96,19 @@ public static class AppUpdater
         return newer ? update : null;
     }
 
-    /// <summary>Downloads the installer to the app's data folder, reporting progress (0..1); returns its path.</summary>
+    /// <summary>
+    /// Downloads the installer to the app's data folder, reporting progress (0..1); returns its path.
+    /// Throws when the installer's address is not https (or this machine), or its bytes don't match the manifest's hash.
+    /// </summary>
     public static async UniTask<string> DownloadAsync(Update update, Action<float> progress, CancellationToken ct)
     {
         string folder = Path.Combine(Application.persistentDataPath, "Updates");
-        string path = Path.Combine(folder, Path.GetFileName(new Uri(update.Url).LocalPath));
+        Uri source = new Uri(update.Url);
+        string path = Path.Combine(folder, Path.GetFileName(source.LocalPath));
+        if (source.Scheme != Uri.UriSchemeHttps && !source.IsLoopback)
+        {
+            throw new Exception($"Địa chỉ bộ cài không an toàn: {update.Url}");
+        }
 
         using var request = UnityWebRequest.Get(update.Url);
         UnityWebRequestAsyncOperation operation = request.SendWebRequest();
@@ -110,8 +122,14 @@ public static class AppUpdater
             throw new Exception($"Tải bản cập nhật thất bại: {request.error}");
         }
 
+        byte[] data = request.downloadHandler.data;
+        if (!string.Equals(Convert.ToHexString(SHA256.HashData(data)), update.Sha256, StringComparison.OrdinalIgnoreCase))
+        {
+            throw new Exception("Bộ cài tải về không khớp mã kiểm tra.");
+        }
+
         Directory.CreateDirectory(folder);
-        File.WriteAllBytes(path, request.downloadHandler.data);
+        File.WriteAllBytes(path, data);
         progress?.Invoke(1f);
         Debug.Log($"[Update] Đã tải bộ cài về {path}.");
         return path;

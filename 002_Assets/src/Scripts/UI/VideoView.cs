@@ -136,7 +136,9 @@ public sealed class VideoView
             if (entry.Texture != null)
             {
                 entry.Texture.Release();
+                Object.Destroy(entry.Texture);
             }
+            Object.Destroy(entry.Player);
         }
     }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using Unity.Profiling;
 using UnityEngine;
@@ -124,7 +125,7 @@ public class PerfHud : MonoBehaviour
         float fps = intervalFrames / intervalTime;
         float avgMs = intervalTime * 1000f / intervalFrames;
         float memMb = totalMem.Valid ? totalMem.LastValue / 1048576f : -1f;
-        string gpu = gpuMs > 0 ? gpuMs.ToString("0.00") : "n/a";
+        string gpu = gpuMs > 0 ? gpuMs.ToString("0.00", CultureInfo.InvariantCulture) : "n/a";
 
         string bench = benchmarkDuration <= 0 ? ""
             : benchDone ? summary
@@ -140,8 +141,10 @@ public class PerfHud : MonoBehaviour
 
         if (csv != null)
         {
-            csv.WriteLine($"{elapsed:0.00},{fps:0.0},{avgMs:0.00},{intervalMaxMs:0.00},{cpuMs:0.00},{gpu}," +
-                          $"{Rec(drawCalls)},{Rec(setPass)},{Rec(tris)},{memMb:0}");
+            // Invariant numbers: in the CSV a comma only separates fields.
+            csv.WriteLine(string.Create(CultureInfo.InvariantCulture,
+                $"{elapsed:0.00},{fps:0.0},{avgMs:0.00},{intervalMaxMs:0.00},{cpuMs:0.00},{gpu}," +
+                $"{Rec(drawCalls)},{Rec(setPass)},{Rec(tris)},{memMb:0}"));
             csv.Flush();
         }
 

@@ -93,7 +93,8 @@ public sealed class ViewerPostFx : MonoBehaviour
     {
         var asset = GraphicsSettings.currentRenderPipeline as UniversalRenderPipelineAsset;
         if (asset == null) return;
-        asset.msaaSampleCount = Mathf.Max(1, IsMobile ? mobileMsaa : desktopMsaa);
+        // URP tắt TAA khi MSAA đang bật: chọn TAA thì bỏ MSAA.
+        asset.msaaSampleCount = useTemporalAA ? 1 : Mathf.Max(1, IsMobile ? mobileMsaa : desktopMsaa);
         asset.renderScale = IsMobile ? mobileRenderScale : desktopRenderScale;
     }
 

@@ -70,7 +70,8 @@ public sealed class DecorVideoModal
 
     public void Close()
     {
-        if (video == null)
+        // So sánh tham chiếu: video của model đã bị xóa vẫn phải đóng được.
+        if (ReferenceEquals(video, null))
         {
             return;
         }
@@ -86,7 +87,7 @@ public sealed class DecorVideoModal
     /// <summary>Mỗi khung hình.</summary>
     public void Update()
     {
-        if (video == null)
+        if (ReferenceEquals(video, null))
         {
             return;
         }

@@ -101,7 +101,7 @@ namespace Viewer.Tests
 
         static string FindUi([CallerFilePath] string here = "")
         {
-            const string rel = "002_Assets/src/ThreeDContent_Viewer/Assets/Melrorix/Scripts/ViewerUI";
+            const string rel = "Viewer/src/Assets/Scripts/ViewerUI";
             for (var d = new DirectoryInfo(Path.GetDirectoryName(here)); d != null; d = d.Parent)
                 if (File.Exists(Path.Combine(d.FullName, rel, "Viewer.uxml"))) return Path.Combine(d.FullName, rel);
             throw new FileNotFoundException("Viewer.uxml");

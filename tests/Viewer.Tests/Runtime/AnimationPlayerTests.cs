@@ -31,7 +31,7 @@ namespace Viewer.Tests.Runtime
 
         static void Frames(int n) { for (var i = 0; i < n; i++) PlayerLoopHost.Step(0.25f); }
 
-        [Fact] // R3
+        [Fact]
         public void PlayAllDrivesPointerTracksAndPairedLegacyStates()
         {
             var legacy = m.Instantiator.SceneInstance.LegacyAnimation;

@@ -8,7 +8,7 @@ namespace Viewer.Tests.Runtime
 {
     public class GlbBufferTests
     {
-        [Fact] // R1
+        [Fact]
         public void ReadsFloatNormalizedStridedAndSparseAccessors()
         {
             var g = new Glb();

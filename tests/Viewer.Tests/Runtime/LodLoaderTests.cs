@@ -52,7 +52,7 @@ namespace Viewer.Tests.Runtime
             PlayerLoopHost.Run(lods.ApplyAsync(default));
         }
 
-        [Fact] // R4
+        [Fact]
         public void QualitySwapsDetailedLevelsInAndRestoresTheRoot()
         {
             var (m, lods) = Load(g =>

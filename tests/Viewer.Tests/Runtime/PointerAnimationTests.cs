@@ -36,7 +36,7 @@ namespace Viewer.Tests.Runtime
             return g;
         }
 
-        [Fact] // R2
+        [Fact]
         public void BuiltClipMovesTheInstantiatedScene()
         {
             var g = Scene();

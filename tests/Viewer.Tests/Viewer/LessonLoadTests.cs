@@ -73,6 +73,7 @@ namespace Viewer.Tests.Viewer
         [Fact]
         public void LoadsLessonModelAndEnvironmentThenStarts()
         {
+            server.Delay = 50; // the model takes frames to come, so its status shows in one of them
             var s = Scene();
             PlayerLoopHost.Step();
             Assert.Equal("ĐANG TẢI BÀI HỌC", Status(s));

@@ -6,12 +6,12 @@ using Xunit;
 
 namespace Viewer.Tests.Viewer
 {
-    public class PostFxV2Tests
+    public class PostFxTests
     {
         readonly GameObject cam;
         readonly UniversalRenderPipelineAsset pipeline = (UniversalRenderPipelineAsset)GraphicsSettings.currentRenderPipeline;
 
-        public PostFxV2Tests()
+        public PostFxTests()
         {
             PlayerLoopHost.Reset();
             PlayerLoopHost.Install();
@@ -31,7 +31,7 @@ namespace Viewer.Tests.Viewer
         Volume[] Volumes => cam.GetComponentsInChildren<Volume>();
         T Get<T>() where T : VolumeComponent => Volumes.Single().profile.TryGet(out T c) ? c : null;
 
-        [Fact] // V14: the camera's post FX builds one global volume with the scene's grading and sets up camera and pipeline
+        [Fact] // the camera's post FX builds one global volume with the scene's grading and sets up camera and pipeline
         public void EnablingBuildsGlobalVolumeAndSetsCameraAndPipeline()
         {
             Enable();
@@ -50,7 +50,7 @@ namespace Viewer.Tests.Viewer
             Assert.Equal((4, 1f), (pipeline.msaaSampleCount, pipeline.renderScale));
         }
 
-        [Fact] // V14 options: no tonemapping, bloom on, no vignette, TAA; mobile takes its own MSAA/scale and cheap bloom
+        [Fact] // options: no tonemapping, bloom on, no vignette, TAA; mobile takes its own MSAA/scale and cheap bloom
         public void OptionsAndMobileShapeTheProfile()
         {
             Serialized.Set(typeof(Application), "<isMobilePlatform>k__BackingField", true); // no host setter in the stand-in
@@ -63,7 +63,7 @@ namespace Viewer.Tests.Viewer
             Assert.Equal((1, 0.75f), (pipeline.msaaSampleCount, pipeline.renderScale));
         }
 
-        [Fact] // V14 lifecycle: disable removes the volume, re-enable and OnValidate rebuild exactly one
+        [Fact] // lifecycle: disable removes the volume, re-enable and OnValidate rebuild exactly one
         public void DisableRemovesAndRebuildKeepsOneVolume()
         {
             var fx = Enable();

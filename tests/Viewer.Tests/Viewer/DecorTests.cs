@@ -4,13 +4,13 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using Xunit;
-using static Viewer.Tests.Viewer.LessonV2;
+using static Viewer.Tests.Viewer.DecoratedLesson;
 
 namespace Viewer.Tests.Viewer
 {
-    public sealed class DecorV2Tests : V2Test
+    public sealed class DecorTests : DecoratedLessonTest
     {
-        [Fact] // V6: ViewerUI loads the lesson's decor after the model: each category built, unknown ones skipped
+        [Fact] // ViewerUI loads the lesson's decor after the model: each category built, unknown ones skipped
         public void DecorOfEachCategoryIsBuilt()
         {
             var s = Enter(server);
@@ -36,7 +36,7 @@ namespace Viewer.Tests.Viewer
             Assert.Equal(1, server.Count("files/oar.glb"));
         }
 
-        [Fact] // V6 hover: the model under the mouse glows and the hint follows; images never hover; leaving restores the colour
+        [Fact] // hover: the model under the mouse glows and the hint follows; images never hover; leaving restores the colour
         public void HoverOutlinesModelAndShowsHint()
         {
             var s = Enter(server);
@@ -59,7 +59,7 @@ namespace Viewer.Tests.Viewer
             Assert.Equal("Click để phát video", hint.text);
         }
 
-        [Fact] // V6 click: a model is selected and focused, then its action bar shows; an image is focused unselected; Esc and empty space clear
+        [Fact] // click: a model is selected and focused, then its action bar shows; an image is focused unselected; Esc and empty space clear
         public void ClickSelectsAndFocuses()
         {
             var s = Enter(server);
@@ -85,7 +85,7 @@ namespace Viewer.Tests.Viewer
             Assert.Null(Decor(s).Selected);
         }
 
-        [Theory] // V6 gestures that are not clicks: a drag, a long press, a press that starts on the UI
+        [Theory] // gestures that are not clicks: a drag, a long press, a press that starts on the UI
         [InlineData("drag")]
         [InlineData("long")]
         [InlineData("ui")]
@@ -117,7 +117,7 @@ namespace Viewer.Tests.Viewer
             Assert.True(PlayerLoopHost.RunUntil(() => !s.Q("decorActions").ClassListContains("decor-actions--hidden"), 3f));
         }
 
-        [Theory] // V6 bad link: anything but an absolute http(s) url is dropped, so the bar offers pick-up instead of the link
+        [Theory] // bad link: anything but an absolute http(s) url is dropped, so the bar offers pick-up instead of the link
         [InlineData("javascript:alert(1)")]
         [InlineData("viewer.example/l/1")]
         public void BadLinkIsIgnored(string link)
@@ -132,7 +132,7 @@ namespace Viewer.Tests.Viewer
             Assert.Equal((DisplayStyle.None, DisplayStyle.Flex), (s.Q("decorLinkButton").style.display.value, s.Q("decorInfoButton").style.display.value));
         }
 
-        [Fact] // V7: the link button opens the decor's link (once per second); the bar sits over the decor and hides when it is behind the camera
+        [Fact] // the link button opens the decor's link (once per second); the bar sits over the decor and hides when it is behind the camera
         public void LinkButtonOpensOnceAndBarTracksDecor()
         {
             var s = Enter(server);

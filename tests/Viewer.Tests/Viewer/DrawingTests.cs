@@ -3,15 +3,15 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using Xunit;
-using static Viewer.Tests.Viewer.LessonV2;
+using static Viewer.Tests.Viewer.DecoratedLesson;
 
 namespace Viewer.Tests.Viewer
 {
-    public sealed class DrawingV2Tests : V2Test
+    public sealed class DrawingTests : DecoratedLessonTest
     {
         readonly ViewerScene s;
 
-        public DrawingV2Tests()
+        public DrawingTests()
         {
             s = Enter(server);
             Assert.True(PanelHost.Click(s.Q("drawButton")));
@@ -29,7 +29,7 @@ namespace Viewer.Tests.Viewer
             PanelHost.PointerUp(new Vector2(500, y));
         }
 
-        [Fact] // V10: the draw button opens drawing; the pen freezes the scene; strokes undo/redo/clear from the bar; Esc leaves and unfreezes
+        [Fact] // the draw button opens drawing; the pen freezes the scene; strokes undo/redo/clear from the bar; Esc leaves and unfreezes
         public void PenStrokesUndoRedoClearAndEscLeaves()
         {
             Assert.True(s.Q("viewer").ClassListContains("viewer--drawing"));
@@ -54,7 +54,7 @@ namespace Viewer.Tests.Viewer
             Assert.True(s.Orbit.enabled && !s.Loader.Animations.Paused);
         }
 
-        [Fact] // V10 popovers: each colour and width is picked by pressing the mouse on its own cell, which closes the popover
+        [Fact] // popovers: each colour and width is picked by pressing the mouse on its own cell, which closes the popover
         public void ColourAndWidthArePickedOnTheirOwnCells()
         {
             void Pick(string popover, int index)
@@ -72,7 +72,7 @@ namespace Viewer.Tests.Viewer
             Pick("drawWidths", 1);
         }
 
-        [Fact] // V10 shortcuts: Ctrl+Z undoes, Ctrl+Shift+Z and Ctrl+Y redo, Cmd counts as Ctrl, a bare Z does nothing; pen off wipes the drawing
+        [Fact] // shortcuts: Ctrl+Z undoes, Ctrl+Shift+Z and Ctrl+Y redo, Cmd counts as Ctrl, a bare Z does nothing; pen off wipes the drawing
         public void ShortcutsAndPenOff()
         {
             Stroke(300);

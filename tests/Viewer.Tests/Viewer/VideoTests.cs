@@ -3,11 +3,11 @@ using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using UnityEngine.Video;
 using Xunit;
-using static Viewer.Tests.Viewer.LessonV2;
+using static Viewer.Tests.Viewer.DecoratedLesson;
 
 namespace Viewer.Tests.Viewer
 {
-    public sealed class VideoV2Tests : V2Test
+    public sealed class VideoTests : DecoratedLessonTest
     {
         static bool Hidden(VisualElement e, string cls) => e.ClassListContains(cls);
 
@@ -25,7 +25,7 @@ namespace Viewer.Tests.Viewer
             return video;
         }
 
-        [Fact] // V9: the fullscreen button opens the modal playing the decor video; time/progress follow, play pauses, the slider seeks, Esc closes
+        [Fact] // the fullscreen button opens the modal playing the decor video; time/progress follow, play pauses, the slider seeks, Esc closes
         public void FullscreenModalPlaysSeeksAndCloses()
         {
             var s = Enter(server);
@@ -57,7 +57,7 @@ namespace Viewer.Tests.Viewer
             Assert.True(Hidden(modal, "video-modal--hidden"));
         }
 
-        [Fact] // V9: a decor video that cannot be fetched opens with the error status and does not play
+        [Fact] // a decor video that cannot be fetched opens with the error status and does not play
         public void UnreachableVideoShowsError()
         {
             var space = Space();

@@ -2,11 +2,11 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
-using static Viewer.Tests.Viewer.LessonV2;
+using static Viewer.Tests.Viewer.DecoratedLesson;
 
 namespace Viewer.Tests.Viewer
 {
-    public sealed class JoinsV2Tests : V2Test
+    public sealed class JoinsTests : DecoratedLessonTest
     {
         static Button Option(ViewerScene s, string id) => All(s.Q("quizScroll")).OfType<Button>().Single(b => b.Q<Label>().text == id);
         static string Text(ViewerScene s, string name) => s.Q<Label>(name).text;

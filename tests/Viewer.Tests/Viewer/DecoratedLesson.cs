@@ -1,4 +1,4 @@
-// Test data and driving for the V2 viewer tests: a lesson with decor of each kind, a quiz, annotations and a sample
+// Test data and driving for the viewer tests of a decorated lesson: a lesson with decor of each kind, a quiz, annotations and a sample
 // video (double-sided quads so ray tests hit from either side, a tiny MP4 header), served by a LocalServer.
 using System.Linq;
 using System.Text;
@@ -11,15 +11,15 @@ using Xunit;
 
 namespace Viewer.Tests.Viewer
 {
-    /// A V2 test: fresh loop and PlayerPrefs folder, the lesson served on 127.0.0.1.
-    public abstract class V2Test : System.IDisposable
+    /// A test of the decorated lesson: fresh loop and PlayerPrefs folder, the lesson served on 127.0.0.1.
+    public abstract class DecoratedLessonTest : System.IDisposable
     {
         protected readonly LocalServer server;
-        protected V2Test(JObject space = null) { LessonV2.Fresh(); server = LessonV2.Serve(space); }
+        protected DecoratedLessonTest(JObject space = null) { DecoratedLesson.Fresh(); server = DecoratedLesson.Serve(space); }
         public void Dispose() { PlayerLoopHost.Reset(); server.Dispose(); System.IO.Directory.Delete(Application.persistentDataPath, true); }
     }
 
-    static class LessonV2
+    static class DecoratedLesson
     {
         /// Node 0 `name`: a 1×1 quad (material `material`) centred on it, child node 1 "Mast" at y 1; anim moves node 0 down 1 per second (its chip never crosses the decor).
         public static byte[] Quad(string name, string material, bool anim = false)

@@ -3,13 +3,13 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using Xunit;
-using static Viewer.Tests.Viewer.LessonV2;
+using static Viewer.Tests.Viewer.DecoratedLesson;
 
 namespace Viewer.Tests.Viewer
 {
-    public sealed class HoldV2Tests : V2Test
+    public sealed class HoldTests : DecoratedLessonTest
     {
-        public HoldV2Tests() : base(NoLink()) { }
+        public HoldTests() : base(NoLink()) { }
 
         static Newtonsoft.Json.Linq.JObject NoLink()
         {
@@ -31,7 +31,7 @@ namespace Viewer.Tests.Viewer
             return s;
         }
 
-        [Fact] // V8: the info button lifts the decor to the screen centre (camera and decor locked, HUD with its info); release flies it back
+        [Fact] // the info button lifts the decor to the screen centre (camera and decor locked, HUD with its info); release flies it back
         public void PickUpHoldsInFrontAndReleaseReturns()
         {
             var s = PickUp(out var oar);
@@ -59,7 +59,7 @@ namespace Viewer.Tests.Viewer
             Assert.True(Decor(s).Interactable);
         }
 
-        [Fact] // V8 gestures while held: a drag rotates, the wheel zooms within its limits, Esc releases
+        [Fact] // gestures while held: a drag rotates, the wheel zooms within its limits, Esc releases
         public void DragRotatesWheelZoomsEscReleases()
         {
             var s = PickUp(out var oar);

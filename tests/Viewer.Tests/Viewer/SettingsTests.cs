@@ -6,15 +6,15 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using Xunit;
-using static Viewer.Tests.Viewer.LessonV2;
+using static Viewer.Tests.Viewer.DecoratedLesson;
 
 namespace Viewer.Tests.Viewer
 {
-    public sealed class SettingsV2Tests : V2Test
+    public sealed class SettingsTests : DecoratedLessonTest
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "settingsv2-" + Guid.NewGuid().ToString("N"));
 
-        public SettingsV2Tests() => Application.SetPersistentDataPath(dir);
+        public SettingsTests() => Application.SetPersistentDataPath(dir);
 
         void Restart() { Fresh(); Application.SetPersistentDataPath(dir); }
 
@@ -22,7 +22,7 @@ namespace Viewer.Tests.Viewer
         static bool Active(ViewerScene s, string list, string text) => Option(s, list, text).ClassListContains("scale-option--active");
         static bool Open(ViewerScene s) => s.Q("settingsDrawer").ClassListContains("settings-drawer--open");
 
-        [Fact] // V11: UI size and model quality picked in the drawer apply at once and come back after a restart (PlayerPrefs file)
+        [Fact] // UI size and model quality picked in the drawer apply at once and come back after a restart (PlayerPrefs file)
         public void ChoicesApplyAndPersist()
         {
             var s = Enter(server);
@@ -46,7 +46,7 @@ namespace Viewer.Tests.Viewer
             Assert.Equal(1f, s.Document.panelSettings.scale);
         }
 
-        [Fact] // V11: a stored quality the enum does not know falls back to High; Esc closes the open drawer
+        [Fact] // a stored quality the enum does not know falls back to High; Esc closes the open drawer
         public void UnknownStoredQualityFallsBackAndEscCloses()
         {
             PlayerPrefs.SetInt("settings.lodQuality", 7);

@@ -2,15 +2,15 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
-using static Viewer.Tests.Viewer.LessonV2;
+using static Viewer.Tests.Viewer.DecoratedLesson;
 
 namespace Viewer.Tests.Viewer
 {
-    public sealed class HomeV2Tests : V2Test
+    public sealed class HomeTests : DecoratedLessonTest
     {
         const string Catalog = "[{\"code\":\"natural_science\",\"lessons\":[{\"id\":4961,\"label\":\"Con thuyền\"},{\"id\":4962,\"label\":\"Cối xay\"}]}," +
             "{\"code\":\"sandbox\",\"lessons\":[{\"id\":4963,\"label\":\"Hộp cát\"}]},{\"code\":\"teaching_support\",\"lessons\":[{\"id\":4961,\"label\":\"Con thuyền\"}]},{\"code\":\"mystery\"}]";
-        public HomeV2Tests() => server.Add("catalog/categories", Catalog);
+        public HomeTests() => server.Add("catalog/categories", Catalog);
 
         static Button[] Items(ViewerScene s) => All(s.Q("homeNavGroups")).OfType<Button>().ToArray();
         static string[] Lessons(ViewerScene s) => All(s.Q("homeLessons")).OfType<Button>().Select(b => b.name).ToArray();

@@ -6,12 +6,12 @@ using Xunit;
 
 namespace Viewer.Tests.Viewer
 {
-    public class PerfHudV2Tests
+    public class PerfHudTests
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "perfv2-" + System.Guid.NewGuid().ToString("N"));
         readonly GameObject go;
 
-        public PerfHudV2Tests()
+        public PerfHudTests()
         {
             PlayerLoopHost.Reset();
             PlayerLoopHost.Install();
@@ -37,7 +37,7 @@ namespace Viewer.Tests.Viewer
             return lines;
         }
 
-        [Fact] // V15: a 100 ms hitch inside the benchmark shows in the CSV row and in the summary's 1% low / p99; a comma locale keeps the CSV's columns
+        [Fact] // a 100 ms hitch inside the benchmark shows in the CSV row and in the summary's 1% low / p99; a comma locale keeps the CSV's columns
         public void CsvRowsAndBenchmarkSummaryCatchTheSlowFrame()
         {
             var culture = CultureInfo.CurrentCulture;
@@ -65,7 +65,7 @@ namespace Viewer.Tests.Viewer
             Assert.Contains("#" + summary.Replace("\n", " "), csv);
         }
 
-        [Theory] // V15 frame cap: explicit target, uncapped on desktop, refresh rate by default
+        [Theory] // frame cap: explicit target, uncapped on desktop, refresh rate by default
         [InlineData(30, 30, "target 30")]
         [InlineData(-1, -1, "target uncapped")]
         [InlineData(0, 60, "target 60")]

@@ -189,11 +189,11 @@ namespace UnityEngine.InputSystem.Controls
 
     public class TouchControl
     {
-        internal readonly ButtonControl press0 = new ButtonControl();
+        internal readonly ButtonControl pressControl = new ButtonControl();
         internal readonly Vector2Control pos = new Vector2Control(), del = new Vector2Control();
         internal readonly IntegerControl id = new IntegerControl();
         internal Vector2 pending;
-        public ButtonControl press => press0;
+        public ButtonControl press => pressControl;
         public Vector2Control position => pos;
         public Vector2Control delta => del;
         public IntegerControl touchId => id;

@@ -145,9 +145,9 @@ namespace UnityEngine.Video
                 double trackSeconds = 0;
                 if (Find(d, "mdhd", ds, de, out int m, out _))
                 {
-                    bool m1 = d[m] == 1;
-                    uint ms2 = U32(d, m + (m1 ? 20 : 12));
-                    if (ms2 > 0) trackSeconds = (m1 ? U64(d, m + 24) : U32(d, m + 16)) / (double)ms2;
+                    bool version1 = d[m] == 1;
+                    uint timescale = U32(d, m + (version1 ? 20 : 12));
+                    if (timescale > 0) trackSeconds = (version1 ? U64(d, m + 24) : U32(d, m + 16)) / (double)timescale;
                 }
                 length = scale > 0 && duration > 0 ? duration / scale : trackSeconds;
                 frameCount = frames;

@@ -286,13 +286,13 @@ public sealed class ViewerWalkCamera : MonoBehaviour
         var forward = transform.forward;
         var pitch = 0f;
         Vector3 feet;
-        var altitude = false;
+        var noFloor = false;
         if (eye.HasValue)
         {
             var above = eye.Value;
-            altitude = !Raycast(above, Vector3.down, float.PositiveInfinity, out var eyeFloor);
-            feet = altitude ? above : EyeAbove(eyeFloor.point);
-            if (altitude)
+            noFloor = !Raycast(above, Vector3.down, float.PositiveInfinity, out var eyeFloor);
+            feet = noFloor ? above : EyeAbove(eyeFloor.point);
+            if (noFloor)
             {
                 Debug.LogWarning($"[Walk] Dưới điểm bắt đầu {above} không có sàn, chuyển sang bay.", this);
             }
@@ -326,7 +326,7 @@ public sealed class ViewerWalkCamera : MonoBehaviour
         SetEyePosition(feet);
         ResetSafeTrail(feet);
         waitForRelease = false;
-        if (altitude)
+        if (noFloor)
         {
             IsFlying = true;
         }
@@ -458,7 +458,7 @@ public sealed class ViewerWalkCamera : MonoBehaviour
                 new Vector3(velocity.x, 0f, velocity.z), wantedHorizontal, blend);
 
             // CharacterController grounds itself with a downward slide; only weight is needed here.
-            var falling = body.isGrounded && velocity.y <= 0f ? -2f : velocity.y - gravity * dt;
+            var falling = body.isGrounded && velocity.y <= 0f ? -StickToGround : velocity.y - gravity * dt;
             velocity = horizontal + Vector3.up * falling;
         }
 
@@ -514,7 +514,7 @@ public sealed class ViewerWalkCamera : MonoBehaviour
     private bool IsBelowFloor(float feetY)
     {
         var drop = groundFeetY - feetY;
-        if (drop < radius * 0.2f)
+        if (drop < radius * SinkMargin)
         {
             return false;
         }
@@ -652,7 +652,7 @@ public sealed class ViewerWalkCamera : MonoBehaviour
     /// <summary>Floor below the eye and below four points two radii around it.</summary>
     private bool HasFloorAround(Vector3 eye)
     {
-        var spread = radius * 2f;
+        var spread = radius * SafeMargin;
         return HasFloorBelow(eye)
                && HasFloorBelow(eye + Vector3.right * spread)
                && HasFloorBelow(eye - Vector3.right * spread)

@@ -472,22 +472,22 @@ public sealed class ViewerUI : MonoBehaviour
             : "Click để xem chi tiết";
 
         Vector2 screen = mouse.position.ReadValue();
-        Vector2 panel = RuntimePanelUtils.ScreenToPanel(root.panel,
+        Vector2 panelPos = RuntimePanelUtils.ScreenToPanel(root.panel,
             new Vector2(screen.x, Screen.height - screen.y));
         float width = float.IsNaN(decorHint.resolvedStyle.width) ? 0f : decorHint.resolvedStyle.width;
         float height = float.IsNaN(decorHint.resolvedStyle.height) ? 0f : decorHint.resolvedStyle.height;
         Rect layout = root.layout;
 
         // Tràn mép màn hình thì lật sang phía bên kia con trỏ.
-        float left = panel.x + HintOffset;
+        float left = panelPos.x + HintOffset;
         if (left + width > layout.width)
         {
-            left = panel.x - HintOffset - width;
+            left = panelPos.x - HintOffset - width;
         }
-        float top = panel.y + HintOffset;
+        float top = panelPos.y + HintOffset;
         if (top + height > layout.height)
         {
-            top = panel.y - HintOffset - height;
+            top = panelPos.y - HintOffset - height;
         }
 
         decorHint.style.left = left;
@@ -511,8 +511,8 @@ public sealed class ViewerUI : MonoBehaviour
                 bounds = playing.GetBounds();
                 front = playing.Front;
                 break;
-            case DecorVideo video:
-                decorActions.Show(video);
+            case DecorVideo decorVideo:
+                decorActions.Show(decorVideo);
                 return;
             default:
                 return;

@@ -211,17 +211,17 @@ public sealed class QuizView
         var total = questions.Count;
         result.Clear();
 
-        var score = new VisualElement();
-        score.AddToClassList("quiz-score");
-        var value = new Label(this.score.ToString());
+        var scoreBox = new VisualElement();
+        scoreBox.AddToClassList("quiz-score");
+        var value = new Label(score.ToString());
         value.AddToClassList("quiz-score-value");
         var outOf = new Label("/ " + total + " câu");
         outOf.AddToClassList("quiz-score-total");
-        score.Add(value);
-        score.Add(outOf);
+        scoreBox.Add(value);
+        scoreBox.Add(outOf);
 
-        var perfect = this.score == total;
-        var passed = this.score >= total / 2f;
+        var perfect = score == total;
+        var passed = score >= total / 2f;
         var title = new Label(perfect ? "Xuất sắc!" : passed ? "Làm tốt lắm!" : "Cần ôn lại một chút");
         title.AddToClassList("quiz-result-title");
 
@@ -247,7 +247,7 @@ public sealed class QuizView
         actions.Add(restart);
         actions.Add(close);
 
-        result.Add(score);
+        result.Add(scoreBox);
         result.Add(title);
         result.Add(text);
         result.Add(actions);

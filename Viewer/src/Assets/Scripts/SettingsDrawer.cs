@@ -58,8 +58,8 @@ public sealed class SettingsDrawer
             scaleButtons.Add((button, value));
         }
 
-        var quality = PlayerPrefs.GetFloat(ScaleKey, DefaultScale);
-        SetScale(quality);
+        var savedScale = PlayerPrefs.GetFloat(ScaleKey, DefaultScale);
+        SetScale(savedScale);
 
         var qualityContainer = root.Q("qualityOptions");
         qualityContainer.Clear();

@@ -51,8 +51,7 @@ public sealed class UpdateDialog
     {
         if (AppUpdater.Dismissed) return;
 
-        var available = await AppUpdater.CheckAsync(ct);
-        update = available;
+        update = await AppUpdater.CheckAsync(ct);
         if (update == null) return;
 
         versionLabel.text = "Phiên bản " + update.Version + " · đang dùng " + Application.version;

@@ -190,8 +190,8 @@ public class PerfHud : MonoBehaviour
             style.normal.textColor = Color.white;
         }
         Rect safe = Screen.safeArea;
-        float bottomGap = Screen.height - safe.yMax; // safeArea uses bottom-left origin
+        float topGap = Screen.height - safe.yMax; // safeArea uses bottom-left origin
         Vector2 size = style.CalcSize(hudContent);
-        GUI.Box(new Rect(safe.x + 8, bottomGap + 8, size.x, size.y), hudContent, style);
+        GUI.Box(new Rect(safe.x + 8, topGap + 8, size.x, size.y), hudContent, style);
     }
 }

@@ -1,7 +1,6 @@
 #nullable disable
 using Cysharp.Threading.Tasks;
 using System;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using UnityEngine;
@@ -152,8 +151,8 @@ public sealed class RuntimeEnvironment : MonoBehaviour
         {
             (halves, width, height, found) = await UniTask.RunOnThreadPool(() =>
             {
-                var h = DecodeRgbe(bytes, cap, out int w, out int hh, out SunEstimate s);
-                return (h, w, hh, s);
+                var pixels = DecodeRgbe(bytes, cap, out int w, out int hh, out SunEstimate s);
+                return (pixels, w, hh, s);
             }, true, ct);
         }
         // Huỷ không phải lỗi đọc file — để OperationCanceledException đi tiếp.
@@ -395,7 +394,7 @@ public sealed class RuntimeEnvironment : MonoBehaviour
             float rowSin = MathF.Sin((y + 0.5f) / height * MathF.PI);
             float rowCos = MathF.Cos((y + 0.5f) / height * MathF.PI);
             float pixelSolidAngle = dTheta * rowSin; // diện tích lưới latlong cầu đơn vị
-            int dy = (height - 1 - y) * width * 4;
+            int rowStart = (height - 1 - y) * width * 4;
 
             for (int x = 0; x < width; x++)
             {
@@ -427,7 +426,7 @@ public sealed class RuntimeEnvironment : MonoBehaviour
                     r *= k; g *= k; b *= k;
                 }
 
-                int h = dy + p;
+                int h = rowStart + p;
                 halves[h] = ToHalf(r);
                 halves[h + 1] = ToHalf(g);
                 halves[h + 2] = ToHalf(b);
@@ -460,7 +459,7 @@ public sealed class RuntimeEnvironment : MonoBehaviour
             if (exp < -10) return 0;
             return (ushort)((mant | 0x800000) >> (14 - exp)); // dưới-chuẩn
         }
-        if (exp >= 0x1F) return (ushort)0x7BFF;              // kẹp về half lớn nhất (65504) thay vì INF
+        if (exp >= 0x1F) return 0x7BFF;              // kẹp về half lớn nhất (65504) thay vì INF
         return (ushort)((exp << 10) | (mant >> 13));
     }
 

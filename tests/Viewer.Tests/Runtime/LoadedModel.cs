@@ -1,4 +1,4 @@
-// Test helper: loads a GLB as RuntimeGltfLoader does (GltfImport.Load, GameObjectInstantiator under "Model" feeding a
+// Test helper: loads a GLB as RuntimeModelLoader does (GltfImport.Load, GameObjectInstantiator under "Model" feeding a
 // GltfSceneBinding, GlbBuffer over the same bytes) and builds its pointer clips with the importer's materials.
 using System;
 using System.Collections.Generic;

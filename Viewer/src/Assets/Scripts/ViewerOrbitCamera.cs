@@ -222,7 +222,7 @@ public sealed class ViewerOrbitCamera : MonoBehaviour
         float radius = Mathf.Max(bounds.extents.magnitude, 0.01f);
         float fovV = viewCamera.fieldOfView * Mathf.Deg2Rad;
         float fovH = Mathf.Atan(Mathf.Tan(fovV * 0.5f) * viewCamera.aspect);
-        float distance = radius / Mathf.Sin(Mathf.Min(fovV * 0.5f, fovH)) * 1.1f;
+        float fitDistance = radius / Mathf.Sin(Mathf.Min(fovV * 0.5f, fovH)) * 1.1f;
         Vector3 fromOffset = transform.position - bounds.center;
         fromOffset = fromOffset.sqrMagnitude > 1e-8f ? fromOffset.normalized : -transform.forward;
         if (front.HasValue)
@@ -231,7 +231,7 @@ public sealed class ViewerOrbitCamera : MonoBehaviour
                                       0f, FocusMaxElevation * Mathf.Deg2Rad);
             fromOffset = front.Value * Mathf.Cos(pitch) + Vector3.up * Mathf.Sin(pitch);
         }
-        SetLookAt(bounds.center + fromOffset * distance, bounds.center, false);
+        SetLookAt(bounds.center + fromOffset * fitDistance, bounds.center, false);
     }
 
     public bool UseLessonView { get => useLessonView; set => useLessonView = value; }
@@ -449,9 +449,9 @@ public sealed class ViewerOrbitCamera : MonoBehaviour
     // để kéo cả cú bằng nhau trên mọi khung hình (không phụ thuộc pixelRatio).
     void Rotate(Vector2 delta)
     {
-        float frameDelta = 360f / Mathf.Max(Screen.height, 1);
-        yaw = ClampYaw(yaw + delta.x * frameDelta * azimuthRotateSpeed);
-        polar = ClampPolar(polar + delta.y * frameDelta * polarRotateSpeed);
+        float degreesPerPixel = 360f / Mathf.Max(Screen.height, 1);
+        yaw = ClampYaw(yaw + delta.x * degreesPerPixel * azimuthRotateSpeed);
+        polar = ClampPolar(polar + delta.y * degreesPerPixel * polarRotateSpeed);
     }
 
     // Pan theo mặt phẳng màn hình: 1 pixel ứng với quãng tỉ lệ khoảng cách hiện tại

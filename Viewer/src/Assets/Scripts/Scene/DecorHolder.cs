@@ -108,8 +108,7 @@ public sealed class DecorHolder : MonoBehaviour
         originRotation = item.transform.rotation;
         localCenter = item.transform.InverseTransformPoint(bounds.center);
         float radius = Mathf.Max(bounds.extents.magnitude, 0.05f);
-        float half = Mathf.Max(radius / (Mathf.Tan(HalfMinFov()) * HoldFill), radius + 0.099999994f);
-        baseDistance = half;
+        baseDistance = Mathf.Max(radius / (Mathf.Tan(HalfMinFov()) * HoldFill), radius + 0.099999994f);
         zoom = 1f;
 
         // Góc tương đối yaw của camera: mới cầm lên thì decor trông y như đang
@@ -473,7 +472,7 @@ public sealed class DecorHolder : MonoBehaviour
         go.transform.SetParent(transform, false);
 
         overlay = go.AddComponent<Camera>();
-        overlay.cullingMask = int.MinValue; // chỉ layer decor
+        overlay.cullingMask = 1 << HeldLayer; // chỉ layer decor
         overlay.enabled = false;
 
         UniversalAdditionalCameraData data = overlay.GetUniversalAdditionalCameraData();

@@ -183,8 +183,6 @@ public sealed class RuntimeModelLoader : MonoBehaviour
                     : desktopMaxLodTextureSize;
                 ApplyLods();
             }
-
-            glb = null;
         }
         catch (OperationCanceledException) { }
         catch (Exception error)

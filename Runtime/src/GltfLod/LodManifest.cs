@@ -24,7 +24,7 @@ namespace GltfLod
 
     public static class LodManifest
     {
-        public const string ExtensionName = "GLTF_progressive";
+        public const string ExtensionName = "NEEDLE_progressive";
 
         public static List<LodEntry> Read(JObject json)
         {

@@ -22,7 +22,7 @@ namespace Viewer.Tests.Runtime
 
         public void Dispose() => Directory.Delete(dir, true);
 
-        static object P(string guid, params object[] lods) => new { GLTF_progressive = new { guid, lods } };
+        static object P(string guid, params object[] lods) => new { NEEDLE_progressive = new { guid, lods } };
 
         static byte[] LodFile(int size, int triangles)
         {

@@ -60,7 +60,7 @@ namespace Viewer.Tests.Viewer
             if (found != null) Assert.True(scene.Loader.FindNode(index, name).IsChildOf(scene.Loader.Model.transform));
         }
 
-        static object P(string guid, params object[] lods) => new { GLTF_progressive = new { guid, lods } };
+        static object P(string guid, params object[] lods) => new { NEEDLE_progressive = new { guid, lods } };
 
         static byte[] LodFile(int triangles)
         {

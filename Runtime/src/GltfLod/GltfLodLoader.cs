@@ -147,19 +147,19 @@ namespace GltfLod
             var count = root.GetMeshCount(slot.Entry.Index);
             var users = new List<Component>[count];
             var used = false;
-            long triangles = 0;
+            long indexCount = 0;
             for (var i = 0; i < count; i++)
             {
                 var mesh = root.GetMesh(slot.Entry.Index, i);
                 if (mesh == null)
                     continue;
                 for (var sub = 0; sub < mesh.subMeshCount; sub++)
-                    triangles += (long)mesh.GetIndexCount(sub);
+                    indexCount += mesh.GetIndexCount(sub);
                 used |= meshUsers.TryGetValue(mesh, out users[i]);
             }
             if (!used) return;
             slot.Users = users;
-            slot.RootSize = triangles;
+            slot.RootSize = indexCount;
         }
 
         static void AddMeshUser(Dictionary<Mesh, List<Component>> meshUsers, Mesh mesh, Component user)
@@ -207,7 +207,7 @@ namespace GltfLod
             if (i >= levels.Length)
                 return Root;
             var level = levels[i];
-            var addsDetail = level.IndexCount == 0 || (long)level.IndexCount > slot.RootSize;
+            var addsDetail = level.IndexCount == 0 || level.IndexCount > slot.RootSize;
             return addsDetail && !string.IsNullOrEmpty(level.Path) ? i : Root;
         }
 

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Shader = UnityEngine.Shader;
 
 namespace GltfPointer
 {

@@ -208,7 +208,7 @@ public sealed class SpaceDecor : MonoBehaviour
                     break;
                 case DecorCategory.Materials:
                     var settings = DecorConfig.Read(item.ConfixExpanded);
-                    if (settings?.TypeDecor == 2 && settings.Materials is { Length: > 0 } materialName)
+                    if (settings?.TypeDecor == DecorConfig.Image && settings.Materials is { Length: > 0 } materialName)
                     {
                         materialCount++;
                         ApplyMaterialAsync(item, materialName, spaceModel, ct).Forget();

@@ -177,12 +177,12 @@ public sealed class AnnotationLayer
 
         foreach (var item in items)
         {
-            var geometry = item.inPhase && UpdatePoints(item);
+            var placed = item.inPhase && UpdatePoints(item);
 
             // CameraTransformWorldToPanel không lọc z: điểm SAU camera vẫn ra tọa độ. Chỉ giữ điểm trước mặt.
-            var nearPin = camera.WorldToScreenPoint(item.labelPoint);
-            var nearArrow = camera.WorldToScreenPoint(item.anchor);
-            item.onScreen = geometry && nearPin.z > 0f && nearArrow.z > 0f;
+            var labelScreen = camera.WorldToScreenPoint(item.labelPoint);
+            var anchorScreen = camera.WorldToScreenPoint(item.anchor);
+            item.onScreen = placed && labelScreen.z > 0f && anchorScreen.z > 0f;
             item.chip.EnableInClassList("annotation-chip--hidden", !item.onScreen);
             if (!item.onScreen)
             {
@@ -192,7 +192,7 @@ public sealed class AnnotationLayer
             item.labelPanel = RuntimePanelUtils.CameraTransformWorldToPanel(panel, item.labelPoint, camera);
             item.anchorPanel = RuntimePanelUtils.CameraTransformWorldToPanel(panel, item.anchor, camera);
 
-            var perPixel = camera.projectionMatrix.m11 * height / (2f * nearPin.z) * 9f / 400f;
+            var perPixel = camera.projectionMatrix.m11 * height / (2f * labelScreen.z) * 9f / 400f;
             var zoom = perPixel * item.scale;
 
             item.chip.style.left = item.labelPanel.x;

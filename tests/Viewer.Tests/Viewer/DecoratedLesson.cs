@@ -113,7 +113,7 @@ namespace Viewer.Tests.Viewer
         {
             PlayerLoopHost.Reset();
             PlayerLoopHost.Install();
-            Application.SetPersistentDataPath(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "v2-" + System.Guid.NewGuid().ToString("N")));
+            Application.SetPersistentDataPath(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "viewer-lesson-" + System.Guid.NewGuid().ToString("N")));
         }
 
         /// Panel position of a world point (what the app's overlays use): screen y flipped, divided by the panel scale.

@@ -8,7 +8,7 @@ namespace Viewer.Tests.Viewer
 {
     public sealed class ModelLoadTests : IDisposable
     {
-        readonly string dir = Directory.CreateTempSubdirectory("testv1-model-").FullName;
+        readonly string dir = Directory.CreateTempSubdirectory("viewer-model-").FullName;
         readonly ViewerScene scene;
 
         public ModelLoadTests()

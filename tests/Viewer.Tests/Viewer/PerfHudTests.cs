@@ -8,7 +8,7 @@ namespace Viewer.Tests.Viewer
 {
     public class PerfHudTests
     {
-        readonly string dir = Path.Combine(Path.GetTempPath(), "perfv2-" + System.Guid.NewGuid().ToString("N"));
+        readonly string dir = Path.Combine(Path.GetTempPath(), "viewer-perf-" + System.Guid.NewGuid().ToString("N"));
         readonly GameObject go;
 
         public PerfHudTests()

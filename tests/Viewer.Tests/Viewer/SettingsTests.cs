@@ -12,7 +12,7 @@ namespace Viewer.Tests.Viewer
 {
     public sealed class SettingsTests : DecoratedLessonTest
     {
-        readonly string dir = Path.Combine(Path.GetTempPath(), "settingsv2-" + Guid.NewGuid().ToString("N"));
+        readonly string dir = Path.Combine(Path.GetTempPath(), "viewer-settings-" + Guid.NewGuid().ToString("N"));
 
         public SettingsTests() => Application.SetPersistentDataPath(dir);
 

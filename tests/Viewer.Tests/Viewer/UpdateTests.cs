@@ -11,7 +11,7 @@ namespace Viewer.Tests.Viewer
     public sealed class UpdateTests : IDisposable
     {
         readonly LocalServer server = Lesson.Serve();
-        readonly string dir = Directory.CreateTempSubdirectory("testv1-update-").FullName;
+        readonly string dir = Directory.CreateTempSubdirectory("viewer-update-").FullName;
         ViewerScene scene;
 
         public UpdateTests()

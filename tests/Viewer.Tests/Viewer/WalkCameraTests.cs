@@ -10,7 +10,7 @@ namespace Viewer.Tests.Viewer
     public sealed class WalkCameraTests : IDisposable
     {
         const float Eye = 1.6f + 0.025f; // eye height + skin width above the floor
-        readonly string dir = Directory.CreateTempSubdirectory("testv1-walk-").FullName;
+        readonly string dir = Directory.CreateTempSubdirectory("viewer-walk-").FullName;
         LocalServer server;
         ViewerScene scene;
 
